@@ -200,11 +200,14 @@ namespace Tests
             // With order 2 on the screen when Anna moves out of order 1, her child order keeps a copy of
             // all of order 1's meal guests.
             var host = Start("order 1", "dish Anna", "press", "1", "dish Ben", "press", "1", "order 2", "whole",
-                "order 1", "move Anna", "order 3", "dish Anna", "pay");
+                "order 1", "move Anna", "order 3", "dish Anna", "pay", "order 2", "whole", "order 1", "move Ben", "dish Cleo", "pay");
             host.Run();
             var childData = host.TryGetOrderExternalDataByKey(host.Orders[2], "FixedPriceMeal");
             Assert.Contains(host.Orders[2].GuestList[0].Id.ToString(), childData);
             Assert.DoesNotContain(host.Orders[0].GuestList[0].Id.ToString(), childData);
+            // With both meal guests gone, Cleo's cheque is her dish and order 1 keeps no entry.
+            Assert.Contains("cheque:\n  Wine  1 x 20.00 = 20.00  VAT 23\n", _output.ToString().Replace("\r", ""));
+            Assert.Null(host.TryGetOrderExternalDataByKey(host.Orders[0], "FixedPriceMeal"));
         }
 
         [Fact]

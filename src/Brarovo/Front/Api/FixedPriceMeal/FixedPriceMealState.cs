@@ -122,8 +122,8 @@ namespace Brarovo.Front.Api.FixedPriceMeal
         }
 
         /// <summary>
-        /// Keeps only guests still in the given collection; removing all is allowed here and leaves
-        /// an empty set, not a cleared state.
+        /// Keeps only guests still in the given collection; removing all is allowed here and clears
+        /// the state rather than leaving an empty set, which would read as whole-order.
         /// </summary>
         public void RemoveExcludedGuestsFromSplitByGuestFpm(ICollection<Guid> guests)
         {
@@ -139,6 +139,9 @@ namespace Brarovo.Front.Api.FixedPriceMeal
             {
                 _unsavedState.Guests.Remove(exludedGuestId);
             }
+
+            if (_unsavedState.Guests.Count == 0)
+                ClearCache();
         }
 
         public HashSet<Guid> GetFpmGuestsForChildOrder(IOrder childOrder)
