@@ -221,7 +221,17 @@ namespace Tests
         [Fact]
         public void J12_ReversedOrderShowsTheMealOnItsNewGuests()
         {
-            var output = Run("order 1", "dish Anna", "press", "2", "pay", "storno", "order 3", "dish Ben", "dish Anna", "pay");
+            var host = Start("order 1", "dish Anna", "press", "2", "pay", "storno", "order 3", "dish Ben", "dish Anna", "pay");
+            // A guest without a mapping keeps the meal under its own id.
+            var (ben, oldAnna, newAnna) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+            host.Orders[1].SaveFpmDto(host, new FixedPriceMealDto { Guests = { oldAnna, ben } });
+            var state = new FixedPriceMealState();
+            state.AddGuestIdMapping(new[] { (oldAnna, newAnna) });
+            state.TryLoadToCache(host.Orders[1].Id);
+            Assert.True(state.GetIsSplitByGuestFpm(newAnna) && state.GetIsSplitByGuestFpm(ben) && !state.GetIsSplitByGuestFpm(oldAnna));
+
+            host.Run();
+            var output = _output.ToString();
             Assert.Equal(new[] { "off, enabled", "on, enabled" }, Button(output).Skip(6).Take(2));
             Assert.Contains("refund cheque:\n  2 x Only Fixed Price Meal  1 x 12.50", output.Replace("\r", ""));
         }

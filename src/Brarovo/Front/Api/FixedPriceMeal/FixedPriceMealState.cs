@@ -66,9 +66,8 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 
             if (goodList.Count == 0) return;
 
-            // Only mapped guests are kept; unmapped ids are dropped, unless nothing maps, in which
-            // case the set is left untouched.
-            _unsavedState.Guests = goodList.Select(x => x.newId).ToHashSet();
+            // Mapped guests are renamed; unmapped ids are kept unchanged.
+            _unsavedState.Guests = _unsavedState.Guests.Select(x => _guestIdMappings.TryGetValue(x, out var newId) ? newId : x).ToHashSet();
             goodList.ForEach(x => _guestIdMappings.Remove(x.oldId));
         }
 
