@@ -258,6 +258,7 @@ namespace Tests
         {
             var state = new FixedPriceMealState();
             var guest = Guid.NewGuid();
+            Assert.Null(state.FpmCount);
             Assert.Throws<InvalidOperationException>(() => state.RemoveGuestAndClearCacheIfNeed(guest));
             state.InitializeAsConsolidated();
             Assert.Throws<InvalidOperationException>(() => state.InitializeAsConsolidated());

@@ -14,7 +14,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
         private FixedPriceMealDto _unsavedState;
         private readonly Dictionary<Guid, Guid> _guestIdMappings = new Dictionary<Guid, Guid>();
 
-        public int? FpmCount => _unsavedState.FpmCount;
+        public int? FpmCount => _unsavedState?.FpmCount;
 
         /// <summary>
         /// Removing the last guest clears the state rather than leaving an empty set, which would
