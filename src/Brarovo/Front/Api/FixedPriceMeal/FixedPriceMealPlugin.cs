@@ -47,17 +47,17 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 			_disposables = notificationsDisposables;
 		}
 
-		private Document FormatDocumentHandler((Guid, Document) tuple)
+		private Document FormatDocumentHandler((Guid orderId, Document document) tuple)
 		{
 			try
 			{
 				// Non-fiscal documents are changed only when the whole order is a fixed-price meal
 				// and the setting allows it.
-				if (!NeedFPM()) return tuple.Item2;
+				if (!NeedFPM()) return tuple.document;
 
 				// A document whose total is zero is replaced with an empty one and not printed
 				// with items.
-				if (IsTotalZeroPresent(tuple.Item2.Markup.Elements()))
+				if (IsTotalZeroPresent(tuple.document.Markup.Elements()))
 				{
 					Document emptyElement = new Document()
 					{
@@ -66,7 +66,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 					return emptyElement;
 				}
 
-				var elements = tuple.Item2.Markup.Elements();
+				var elements = tuple.document.Markup.Elements();
 				ApplyFpm(elements);
 			}
 			catch (Exception e)
@@ -74,7 +74,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 				PluginContext.Log.Error("Formatting document error.", e);
 			}
 
-			return tuple.Item2;
+			return tuple.document;
 		}
 
 		private bool NeedFPM()
@@ -174,7 +174,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 			_state.AddGuestIdMapping(mapGuestIds);
 		}
 
-		private void OnChildOrdersCreated((IOrder prevOrder, IOrder childOrder, IOperationService, IViewManager) obj)
+		private void OnChildOrdersCreated((IOrder prevOrder, IOrder childOrder, IOperationService operationService, IViewManager) obj)
 		{
 			if (_state.IsEmpty()) return;
 
@@ -194,7 +194,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 			// The child order keeps only the fixed-price-meal guests that moved into it, and those
 			// guests are then dropped from the parent's state.
 			childOrderFpmDto.Guests = _state.GetFpmGuestsForChildOrder(obj.childOrder);
-			XmlHelper.SaveFpmDto(obj.childOrder, obj.Item3, childOrderFpmDto);
+			XmlHelper.SaveFpmDto(obj.childOrder, obj.operationService, childOrderFpmDto);
 			_state.RemoveChildOrderGuestsAndClearCacheIfNeed(obj.prevOrder);
 		}
 
@@ -205,7 +205,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 			PluginContext.Operations.UpdatePaymentScreenButtonState(_buttonId, Resources.FixedPriceMealButton);
 		}
 
-		private void BeforeDoCheque((IOrder order, IReadOnlyCollection<IPaymentItem> payment, IOperationService, IViewManager) obj)
+		private void BeforeDoCheque((IOrder order, IReadOnlyCollection<IPaymentItem> payment, IOperationService operationService, IViewManager) obj)
 		{
 			//при old-loyalty дополнительный вызов данного метода не должен сохранять стейт
 			if (_currentOrderId != obj.order.Id)
@@ -225,7 +225,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 				_state.InitializeAsSplitByGuestsIfNeedAndAddGuest(_currentPaymentSplitGuestId.Value, false, null);
 			}
 
-			_state.Save(obj.order, obj.Item3);
+			_state.Save(obj.order, obj.operationService);
 		}
 
 		private static IReadOnlyList<VatInvoiceInfo> CreateItemsForWholeOrder(IEnumerable<VatInvoiceOrderItem> orderItems)
@@ -346,7 +346,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 							$"Cannot build EInvoice order items for order #{order.Number} {order.Id}. {nameof(guest.isEInvoice)} for current guest is false.");
 					}
 
-					return BuildEInvoiceOrderItemsSpitByPrice(guest.guestId.Value, allGuestsAndSum, guestOrderItems);
+					return BuildEInvoiceOrderItemsSplitByPrice(guest.guestId.Value, allGuestsAndSum, guestOrderItems);
 				case PaymentSplitMode.Split:
 					if (selectedGuest is null)
 					{
@@ -371,7 +371,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 
 					// When splitting by dish, only this guest's own items are summed per tax
 					// group.
-					return BuildEInvoiceOrderItemsSpitByDish(order, guest.guestId.Value,
+					return BuildEInvoiceOrderItemsSplitByDish(order, guest.guestId.Value,
 						guestOrderItems.Where(x => x.GuestId == selectedGuest.Value).ToList());
 				default:
 					throw new ArgumentOutOfRangeException();
@@ -386,7 +386,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 				).ToList();
 		}
 
-		private IReadOnlyCollection<VatInvoiceOrderItem> BuildEInvoiceOrderItemsSpitByDish(IOrder order,
+		private IReadOnlyCollection<VatInvoiceOrderItem> BuildEInvoiceOrderItemsSplitByDish(IOrder order,
 			Guid selectedGuestId, IReadOnlyCollection<VatInvoiceOrderItem> guestOrderItems)
 		{
 			// For the order currently on the payment screen the in-memory state is used, since
@@ -418,7 +418,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 			}
 		}
 
-		private static IReadOnlyCollection<VatInvoiceOrderItem> BuildEInvoiceOrderItemsSpitByPrice(
+		private static IReadOnlyCollection<VatInvoiceOrderItem> BuildEInvoiceOrderItemsSplitByPrice(
 			Guid selectedGuest,
 			IReadOnlyCollection<(Guid? guestId, decimal sum, bool isEInvoice)> guests,
 			IEnumerable<VatInvoiceOrderItem> orderItems)
@@ -469,9 +469,9 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 			// The guest's share of each total is then split again across tax groups in proportion
 			// to the whole-order amounts per tax group, giving one line per tax group for this
 			// guest.
-			var (currentguestDiscountByTax, currentguestIncreaseByTax, currentguestWithoutVatByTax,
-					currentguestWithVatByTax, currenGuestSumsWithoutVatByTax, currenGuestSumsWithVatByTax,
-					currenGuestFullSumsWithVatByTax) =
+			var (currentGuestDiscountByTax, currentGuestIncreaseByTax, currentGuestWithoutVatByTax,
+					currentGuestWithVatByTax, currentGuestSumsWithoutVatByTax, currentGuestSumsWithVatByTax,
+					currentGuestFullSumsWithVatByTax) =
 				(discounts[currentGuestIndex]
 					 .CurrencySpecificFractionalDistributeUniformly(discountsByTax),
 					increases[currentGuestIndex]
@@ -491,13 +491,13 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 			// addresses the same group in every distributed list.
 			return itemsWholeOrder.Select((_, taxIndex) => CreateVatInvoiceOrderItem(selectedGuest,
 					new VatInvoiceInfo(
-						discountSum: currentguestDiscountByTax[taxIndex],
-						increaseSum: currentguestIncreaseByTax[taxIndex],
-						priceWithoutVat: currentguestWithoutVatByTax[taxIndex],
-						priceWithVat: currentguestWithVatByTax[taxIndex],
-						sumWithoutVat: currenGuestSumsWithoutVatByTax[taxIndex],
-						sumWithVat: currenGuestSumsWithVatByTax[taxIndex],
-						fullSumWithVat: currenGuestFullSumsWithVatByTax[taxIndex],
+						discountSum: currentGuestDiscountByTax[taxIndex],
+						increaseSum: currentGuestIncreaseByTax[taxIndex],
+						priceWithoutVat: currentGuestWithoutVatByTax[taxIndex],
+						priceWithVat: currentGuestWithVatByTax[taxIndex],
+						sumWithoutVat: currentGuestSumsWithoutVatByTax[taxIndex],
+						sumWithVat: currentGuestSumsWithVatByTax[taxIndex],
+						fullSumWithVat: currentGuestFullSumsWithVatByTax[taxIndex],
 						taxCategoryId: itemsWholeOrder[taxIndex].TaxCategoryId)))
 				.ToList();
 		}
@@ -697,14 +697,14 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 				return null;
 			}
 
-			var noFramesSeq = new Document();
-			noFramesSeq.Markup = new XElement("center", Resources.DishedWillBeMergedOnBill);
+			var footer = new Document();
+			footer.Markup = new XElement("center", Resources.DishedWillBeMergedOnBill);
 
-			var chequrePrintChanges = new ChequeExtensions
+			var chequeExtensions = new ChequeExtensions
 			{
-				AfterFooter = noFramesSeq
+				AfterFooter = footer
 			};
-			return chequrePrintChanges;
+			return chequeExtensions;
 		}
 
 		private readonly IDisposable _disposables;

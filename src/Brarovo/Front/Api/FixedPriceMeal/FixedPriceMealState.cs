@@ -58,17 +58,17 @@ namespace Brarovo.Front.Api.FixedPriceMeal
             if (_unsavedState == null) return;
             if (_unsavedState.Guests.Count == 0) return;
 
-            var goodList = _unsavedState
+            var mappedGuests = _unsavedState
                 .Guests
                 .Where(x => _guestIdMappings.ContainsKey(x))
                 .Select(x => (oldId: x, newId: _guestIdMappings[x]))
                 .ToList();
 
-            if (goodList.Count == 0) return;
+            if (mappedGuests.Count == 0) return;
 
             // Mapped guests are renamed; unmapped ids are kept unchanged.
             _unsavedState.Guests = _unsavedState.Guests.Select(x => _guestIdMappings.TryGetValue(x, out var newId) ? newId : x).ToHashSet();
-            goodList.ForEach(x => _guestIdMappings.Remove(x.oldId));
+            mappedGuests.ForEach(x => _guestIdMappings.Remove(x.oldId));
         }
 
         public void ClearCache()
@@ -134,9 +134,9 @@ namespace Brarovo.Front.Api.FixedPriceMeal
             // can delete all and it's valid result
 
             var guestsToExclude = _unsavedState.Guests.Where(g => !guests.Contains(g)).ToList();
-            foreach (var exludedGuestId in guestsToExclude)
+            foreach (var excludedGuestId in guestsToExclude)
             {
-                _unsavedState.Guests.Remove(exludedGuestId);
+                _unsavedState.Guests.Remove(excludedGuestId);
             }
 
             if (_unsavedState.Guests.Count == 0)
