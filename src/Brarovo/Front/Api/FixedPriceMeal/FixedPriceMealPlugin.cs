@@ -59,15 +59,13 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 				// with items.
 				if (IsTotalZeroPresent(tuple.document.Markup.Elements()))
 				{
-					Document emptyElement = new Document()
+					return new Document()
 					{
 						Markup = new XElement("doc")
 					};
-					return emptyElement;
 				}
 
-				var elements = tuple.document.Markup.Elements();
-				ApplyFpm(elements);
+				ApplyFpm(tuple.document.Markup.Elements());
 			}
 			catch (Exception e)
 			{
@@ -200,8 +198,8 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 
 		private void OnCultureChanged((CultureInfo culture, CultureInfo uiCulture) tuple)
 		{
-			System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = tuple.uiCulture;
-			System.Globalization.CultureInfo.DefaultThreadCurrentCulture = tuple.culture;
+			CultureInfo.DefaultThreadCurrentUICulture = tuple.uiCulture;
+			CultureInfo.DefaultThreadCurrentCulture = tuple.culture;
 			PluginContext.Operations.UpdatePaymentScreenButtonState(_buttonId, Resources.FixedPriceMealButton);
 		}
 
@@ -650,13 +648,13 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 			switch (_currentPaymentSplitMode)
 			{
 				case PaymentSplitMode.Consolidated:
-					_state.InitializeAsConsolidated(result?.Number);
+					_state.InitializeAsConsolidated(result.Number);
 					_state.Save(obj.order, operationService);
 					break;
 				case PaymentSplitMode.Other:
 				case PaymentSplitMode.Split:
 					_state.InitializeAsSplitByGuestsIfNeedAndAddGuest(_currentPaymentSplitGuestId.Value, true,
-						result?.Number);
+						result.Number);
 					_state.Save(obj.order, operationService);
 					break;
 				default:
@@ -700,11 +698,10 @@ namespace Brarovo.Front.Api.FixedPriceMeal
 			var footer = new Document();
 			footer.Markup = new XElement("center", Resources.DishedWillBeMergedOnBill);
 
-			var chequeExtensions = new ChequeExtensions
+			return new ChequeExtensions
 			{
 				AfterFooter = footer
 			};
-			return chequeExtensions;
 		}
 
 		private readonly IDisposable _disposables;

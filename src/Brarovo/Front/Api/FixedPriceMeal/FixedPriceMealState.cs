@@ -93,7 +93,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
             // a guest turns it into per-guest.
             _unsavedState ??= new FixedPriceMealDto();
 
-            if (checkExists && _unsavedState.Guests.Contains(guestId) == true)
+            if (checkExists && _unsavedState.Guests.Contains(guestId))
                 throw new InvalidOperationException("Cannot add guest with fpm. Guest already with fpm.");
 
             _unsavedState.Guests.Add(guestId);
@@ -117,7 +117,7 @@ namespace Brarovo.Front.Api.FixedPriceMeal
         {
             if (_unsavedState == null) return false;
 
-            return _unsavedState.Guests.Contains(selectedGuestId) == true;
+            return _unsavedState.Guests.Contains(selectedGuestId);
         }
 
         /// <summary>
