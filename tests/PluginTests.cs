@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// One test a job (J1-J12), each played at the stand-in host on example/orders.xml, then the rules
+    /// One test a job, each played at the stand-in host on example/orders.xml, then the rules
     /// and error paths that the jobs rest on.
     /// </summary>
     public class PluginTests
@@ -42,7 +42,7 @@ namespace Tests
             Regex.Matches(output, @"\[button "".*"" (\w+, \w+)\]").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
 
         [Fact]
-        public void J1_LoadAddsTheButtonAndRegistrationsAndUnloadRemovesThem()
+        public void LoadAddsTheButtonAndRegistrationsAndUnloadRemovesThem()
         {
             var output = Run();
             Assert.Contains("loaded FixedPriceMealPlugin: 1 button(s), 4 handler(s), 5 subscription(s)", output);
@@ -51,7 +51,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J2_WholeOrderMealIsSavedThenTurnedOffOrCancelled()
+        public void WholeOrderMealIsSavedThenTurnedOffOrCancelled()
         {
             var output = Run("order 1", "whole", "press", "3", "press", "press", "");
             Assert.Contains("<Guests /><FpmCount>3</FpmCount>", output);
@@ -60,7 +60,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J3_PerGuestMealFollowsTheSelectedGuestAndIsFixedOncePaid()
+        public void PerGuestMealFollowsTheSelectedGuestAndIsFixedOncePaid()
         {
             var output = Run("order 1", "dish Anna", "press", "2", "dish Ben", "dish Anna", "pay", "dish Anna", "dish Ben", "press", "1", "press");
             Assert.Equal(new[] { "off, enabled", "off, enabled", "on, enabled", "off, enabled", "on, enabled", "on, enabled",
@@ -68,7 +68,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J4_ByAmountTheButtonIsOnAndPaymentAddsTheGuest()
+        public void ByAmountTheButtonIsOnAndPaymentAddsTheGuest()
         {
             var output = Run("order 1", "amount Ben", "whole", "amount Ben", "pay", "amount Cleo", "press", "2", "pay");
             Assert.Equal(new[] { "off, enabled", "on, enabled", "off, enabled", "on, enabled" }, Button(output).Take(4));
@@ -77,7 +77,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J5_PaymentSavesTheStateAndDeletesTheEntryWhenOff()
+        public void PaymentSavesTheStateAndDeletesTheEntryWhenOff()
         {
             var output = Run("order 1", "whole", "press", "2", "press", "bill", "pay", "bill", "press", "2", "order 2", "pay");
             var bills = Regex.Split(output, "bill, order 1");
@@ -98,7 +98,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J6_FiscalChequeHasOneLinePerVatAndTaxablePair()
+        public void FiscalChequeHasOneLinePerVatAndTaxablePair()
         {
             var output = Run("order 1", "whole", "press", "3", "pay", "order 2", "whole", "pay");
             Assert.Contains("cheque:\n  3 x Only Fixed Price Meal  1 x 27.50 = 27.50  VAT 8\n" +
@@ -108,7 +108,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J7_BillOfAnOrderWithAMealGetsTheFooter()
+        public void BillOfAnOrderWithAMealGetsTheFooter()
         {
             var output = Run("order 2", "bill", "order 1", "whole", "press", "2", "bill");
             Assert.Single(Regex.Matches(output, "Dished FPM will be merged on final bill."));
@@ -116,7 +116,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J8_NonFiscalDocumentShowsTheMealOrNothingForAZeroTotal()
+        public void NonFiscalDocumentShowsTheMealOrNothingForAZeroTotal()
         {
             Settings.Default["UseForNonFiskalPayments"] = true;
             try
@@ -133,7 +133,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J8_WithTheSettingFalseTheDocumentIsUnchanged()
+        public void WithTheSettingFalseTheDocumentIsUnchanged()
         {
             var output = Run("order 1", "whole", "press", "3", "pay nonfiscal");
             Assert.Contains("<c>Soup</c>", output);
@@ -141,7 +141,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_WholeOrderInvoiceHasOneLinePerTaxCategoryUnderTheFirstGuest()
+        public void WholeOrderInvoiceHasOneLinePerTaxCategoryUnderTheFirstGuest()
         {
             var output = Run("order 1", "whole", "invoice", "press", "2", "invoice");
             var invoices = Regex.Split(output, "e-invoice");
@@ -152,7 +152,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_ByDishTheMealGuestIsSummedAndOthersItemised()
+        public void ByDishTheMealGuestIsSummedAndOthersItemised()
         {
             var output = Run("order 1", "dish Ben", "press", "2", "invoice", "dish Anna", "invoice");
             var invoices = Regex.Split(output, "e-invoice");
@@ -162,7 +162,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J9_ByAmountTheGuestGetsItsShareOfEachTaxCategory()
+        public void ByAmountTheGuestGetsItsShareOfEachTaxCategory()
         {
             var output = Run("order 1", "amount Ben", "invoice");
             Assert.Equal(new[] { "Ben: Only Fixed Price Meal  1 x 6.06 = 7.88 (net 7.29, VAT 8)",
@@ -173,7 +173,7 @@ namespace Tests
             text.Split('\n').Select(l => l.Trim()).Where(l => l.Contains(" = ") && !l.StartsWith("[")).ToArray();
 
         [Fact]
-        public void J10_CultureDecidesTheChequeLineName()
+        public void CultureDecidesTheChequeLineName()
         {
             var output = Run("culture pl-PL", "order 1", "whole", "press", "3", "pay");
             Assert.Contains("3 x Only Fixed Price Meal 8%  1 x 27,50", output);
@@ -181,7 +181,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J11_GuestsMovedIntoAChildOrderKeepTheirMealThere()
+        public void GuestsMovedIntoAChildOrderKeepTheirMealThere()
         {
             var host = Start("order 1", "dish Anna", "press", "2", "dish Ben", "press", "1", "move Anna Cleo", "pay",
                 "order 3", "dish Anna", "dish Cleo");
@@ -219,7 +219,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J12_ReversedOrderShowsTheMealOnItsNewGuests()
+        public void ReversedOrderShowsTheMealOnItsNewGuests()
         {
             var host = Start("order 1", "dish Anna", "press", "2", "pay", "storno", "order 3", "dish Ben", "dish Anna", "pay");
             // A guest without a mapping keeps the meal under its own id.
