@@ -67,7 +67,8 @@ namespace Brarovo.Front.Api.FixedPriceMeal
             if (mappedGuests.Count == 0) return;
 
             // Mapped guests are renamed; unmapped ids are kept unchanged.
-            _unsavedState.Guests = _unsavedState.Guests.Select(x => _guestIdMappings.TryGetValue(x, out var newId) ? newId : x).ToHashSet();
+            _unsavedState.Guests = mappedGuests.Select(x => x.newId)
+                .Concat(_unsavedState.Guests.Where(x => !_guestIdMappings.ContainsKey(x))).ToHashSet();
             mappedGuests.ForEach(x => _guestIdMappings.Remove(x.oldId));
         }
 
